@@ -6,6 +6,19 @@ using System.Threading.Tasks;
 
 namespace WinWaste.Services;
 
+public sealed class TempItem
+{
+    public string FullPath { get; init; } = string.Empty;
+    public string Name { get; init; } = string.Empty;
+    public string Directory { get; init; } = string.Empty;
+    public long SizeBytes { get; init; }
+    public string SizeText { get; init; } = string.Empty;
+    public bool IsDirectory { get; init; }
+    public bool Selected { get; set; }
+
+    public override string ToString() => $"{Name} ({SizeText})";
+}
+
 /// <summary>
 /// Finds and deletes temp content only inside the SafePaths folders, and only one level deep;
 /// nothing below a top-level folder is listed on its own.

@@ -39,6 +39,20 @@ public static class TrimHistoryService
         return null;
     }
 
+    /// <summary>
+    /// Caches now as the drive's last TRIM time under HKCU, where GetLastTrimTime finds it when WMI
+    /// and the Defrag registry have no time. A failure to write is ignored.
+    /// </summary>
+    public static void RecordTrimTime(string driveLetter)
+    {
+        try
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(CacheKey);
+            key.SetValue(driveLetter.TrimEnd(':').ToUpperInvariant(), DateTimeOffset.Now.ToString("o"));
+        }
+        catch { }
+    }
+
     private static DateTimeOffset? GetLastTrimTimeFromWmi(string letter)
     {
         try

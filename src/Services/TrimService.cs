@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
 
 namespace WinWaste.Services;
 
@@ -50,5 +54,76 @@ $lines | Set-Content -Path $OutFile -Encoding UTF8
     private static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); } catch { }
+    }
+
+    /// <summary>
+    /// Runs TrimScript under Windows PowerShell, elevated through UAC unless the process already is,
+    /// and reads the RESULT lines back from its OutFile. Each drive that reports RESULT:OK gets its
+    /// time recorded in TrimHistoryService.
+    /// </summary>
+    private static class StorageOptimizerTrim
+    {
+        private const string ResultOk = "RESULT:OK:";
+
+        public static TrimResult TrimMany(IReadOnlyList<string> driveLetters)
+        {
+            var letters = driveLetters.Select(d => (d ?? string.Empty).Trim().TrimEnd(':'))
+                                      .Where(d => d.Length > 0).ToList();
+            if (letters.Count == 0)
+                return TrimResult.Failed("Kein Laufwerk angegeben.");
+
+            var scriptPath = Path.Combine(Path.GetTempPath(), $"winwaste_trim_{Guid.NewGuid():N}.ps1");
+            var outFile = Path.Combine(Path.GetTempPath(), $"winwaste_trim_{Guid.NewGuid():N}.txt");
+            try
+            {
+                File.WriteAllText(scriptPath, TrimScript, Encoding.UTF8);
+
+                bool privileged = Environment.IsPrivilegedProcess;
+                var psi = new ProcessStartInfo
+                {
+                    FileName = "powershell.exe",
+                    Arguments = $"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \"{scriptPath}\" -Drives \"{string.Join(",", letters)}\" -OutFile \"{outFile}\"",
+                    UseShellExecute = !privileged,
+                    Verb = privileged ? string.Empty : "runas",
+                    CreateNoWindow = true,
+                    WindowStyle = ProcessWindowStyle.Hidden
+                };
+
+                using (var process = Process.Start(psi))
+                {
+                    if (process == null)
+                        return TrimResult.Failed("PowerShell konnte nicht gestartet werden.");
+                    process.WaitForExit();
+                }
+
+                if (!File.Exists(outFile))
+                    return TrimResult.Failed("TRIM hat kein Ergebnis geliefert.");
+
+                var lines = File.ReadAllLines(outFile);
+                var details = string.Join(Environment.NewLine, lines);
+                var trimmed = lines.Where(l => l.StartsWith(ResultOk))
+                                   .Select(l => l[ResultOk.Length..].Trim()).ToList();
+                if (trimmed.Count == 0)
+                    return TrimResult.Failed("TRIM fehlgeschlagen.", details);
+
+                foreach (var letter in trimmed)
+                    TrimHistoryService.RecordTrimTime(letter);
+
+                return TrimResult.Ok($"TRIM ausgeführt für {string.Join(", ", trimmed.Select(l => l + ":"))}", details, trimmed);
+            }
+            catch (Win32Exception ex) when (ex.NativeErrorCode == ERROR_CANCELLED)
+            {
+                return TrimResult.Failed("TRIM abgebrochen: Administratorrechte wurden nicht erteilt.");
+            }
+            catch (Exception ex)
+            {
+                return TrimResult.Failed("TRIM fehlgeschlagen.", ex.Message);
+            }
+            finally
+            {
+                TryDelete(scriptPath);
+                TryDelete(outFile);
+            }
+        }
     }
 }

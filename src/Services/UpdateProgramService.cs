@@ -15,6 +15,8 @@ public sealed class UpdateInfo
     public string AvailableVersion { get; init; } = string.Empty;
     public string Source { get; init; } = string.Empty;
     public bool IsSelected { get; set; } = true;
+
+    public override string ToString() => $"{Name} ({Version} → {AvailableVersion})";
 }
 
 public static class UpdateProgramService
@@ -63,10 +65,10 @@ public static class UpdateProgramService
                 if (!headerFound)
                 {
                     // Lines before the header, such as progress output, are ignored.
-                    if (line.Contains("Name") && line.Contains("ID") && line.Contains("Version"))
+                    if (line.Contains("Name") && (line.Contains("ID") || line.Contains("Id")) && line.Contains("Version"))
                     {
                         colName    = line.IndexOf("Name");
-                        colId      = line.IndexOf("ID");
+                        colId      = line.Contains("ID") ? line.IndexOf("ID") : line.IndexOf("Id");
                         colVersion = line.IndexOf("Version");
                         colAvail   = line.IndexOf("Verfügbar");
                         if (colAvail < 0) colAvail = line.IndexOf("Available");
