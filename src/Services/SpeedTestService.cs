@@ -25,8 +25,8 @@ public static class SpeedTestService
 {
     public const string ServerSetting = "WINWASTE_SPEEDTEST_URL";
     private const string DefaultServer = "https://speed.cloudflare.com";
-    private const int DownloadBytes = 25 * 1000 * 1000;
-    private const int UploadBytes = 10 * 1000 * 1000;
+    private const int DownloadBytes = 10 * 1000 * 1000;
+    private const int UploadBytes = 5 * 1000 * 1000;
     private const int ChunkSize = 64 * 1024;
     private const int PingSamples = 3;
     private static readonly TimeSpan LiveInterval = TimeSpan.FromMilliseconds(100);
