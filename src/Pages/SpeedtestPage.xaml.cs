@@ -17,8 +17,10 @@ public sealed partial class SpeedtestPage : Page
         ResetGauge();
 
         // The handler hops to the page's DispatcherQueue because the needle and text can only
-        // change on the UI thread.
-        SpeedTestService.OnLiveSpeedChanged += SpeedTestService_OnLiveSpeedChanged;
+        // change on the UI thread. It listens to the static event only while the page is loaded,
+        // so a page left behind can be collected.
+        Loaded += (_, _) => SpeedTestService.OnLiveSpeedChanged += SpeedTestService_OnLiveSpeedChanged;
+        Unloaded += (_, _) => SpeedTestService.OnLiveSpeedChanged -= SpeedTestService_OnLiveSpeedChanged;
     }
 
     private void SpeedTestService_OnLiveSpeedChanged(double liveSpeed)

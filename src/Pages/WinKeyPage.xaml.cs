@@ -20,11 +20,11 @@ public sealed partial class WinKeyPage : Page
 
         await Task.Run(() =>
         {
+            var key = WinKeyService.GetWindowsKey();
             // The text blocks are written inside the enqueued callback on the page's
             // DispatcherQueue.
             DispatcherQueue.TryEnqueue(() =>
             {
-                var key = WinKeyService.GetWindowsKey();
                 // A null key and an empty key are both reported as not found.
                 if (!string.IsNullOrEmpty(key))
                 {

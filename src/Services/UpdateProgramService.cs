@@ -45,9 +45,11 @@ public static class UpdateProgramService
 
             using var process = Process.Start(psi);
             if (process == null) return updates;
+            // stderr is read alongside stdout, so neither pipe fills up, and discarded; only stdout
+            // is parsed.
+            var errorRead = process.StandardError.ReadToEndAsync();
             string output = await process.StandardOutput.ReadToEndAsync();
-            // stderr is read and discarded; only stdout is parsed.
-            await process.StandardError.ReadToEndAsync();
+            await errorRead;
             await process.WaitForExitAsync();
 
             var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
@@ -166,6 +168,7 @@ public static class UpdateProgramService
 
                 using var process = Process.Start(psi);
                 if (process == null) continue;
+                var stderrRead = process.StandardError.ReadToEndAsync();
                 string stdout = await process.StandardOutput.ReadToEndAsync();
                 await process.WaitForExitAsync();
 
@@ -177,7 +180,7 @@ public static class UpdateProgramService
                 }
                 else
                 {
-                    string stderr = await process.StandardError.ReadToEndAsync();
+                    string stderr = await stderrRead;
                     results.Add($"✗ {update.Name}: {stderr}");
                 }
             }

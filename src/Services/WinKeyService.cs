@@ -61,7 +61,7 @@ public static class WinKeyService
     /// <summary>
     /// Treats 15 bytes starting at offset 52 as one number and divides it by 24 repeatedly. Each
     /// remainder picks a character from keyStaticChars, filled right to left. 25 characters plus 4
-    /// dashes fill the 29 slots.
+    /// dashes fill the 29 slots; a set newer-format flag in byte 66 places the 'N'.
     /// </summary>
     private static string DecodeProductKey(byte[] digitalProductId)
     {
@@ -95,6 +95,15 @@ public static class WinKeyService
                 productKey[current] = '-';
                 current--;
             }
+        }
+        // The newer format (Windows 8 and later) drops the first character and puts an 'N' at the
+        // position that character's value gives, so the dashes are set anew.
+        if (key == 1)
+        {
+            var plain = new string(productKey).Replace("-", "");
+            plain = plain.Substring(1).Insert(keyStaticChars.IndexOf(plain[0]), "N");
+            for (var d = 20; d > 0; d -= 5) plain = plain.Insert(d, "-");
+            return plain;
         }
         return new string(productKey).Trim();
     }
