@@ -42,7 +42,7 @@ public sealed partial class DashboardPage : Page
     {
         // The sensor, disk, WMI and temp-file reads run on a thread-pool thread, and the named
         // controls are set only after this await, back on the UI thread.
-        var systemInfo = await Task.Run(() =>
+        var (mem, drives, gpu, systemDetails, (driveCText, driveCPercent), (tempJunkText, tempJunkCount)) = await Task.Run(() =>
         {
             var mem = MemoryInfoService.GetMemoryInfo();
             var drives = DiskService.GetPhysicalDrives();
@@ -97,16 +97,8 @@ public sealed partial class DashboardPage : Page
             }
             catch { }
 
-            // The last two tuple elements have no names, so they are read back as Item5 and Item6.
             return (mem, drives, gpu, systemDetails, (driveCText, driveCPercent), (tempJunkText, tempJunkCount));
         });
-
-        var mem = systemInfo.mem;
-        var drives = systemInfo.drives;
-        var gpu = systemInfo.gpu;
-        var systemDetails = systemInfo.systemDetails;
-        var driveCSpace = systemInfo.Item5;
-        var tempJunkData = systemInfo.Item6;
 
         var updates = await UpdateProgramService.GetAvailableUpdatesAsync();
 
@@ -120,8 +112,8 @@ public sealed partial class DashboardPage : Page
         DrivesDetail.Text = ssdCount.ToString() + " SSD/NVMe, " + (drives.Count - ssdCount).ToString() + " HDD";
 
         // Storage
-        TempText.Text = tempJunkData.Item1;
-        TempDetail.Text = $"{tempJunkData.Item2} Datei(en) gefunden";
+        TempText.Text = tempJunkText;
+        TempDetail.Text = $"{tempJunkCount} Datei(en) gefunden";
 
         // GPU
         GpuTemperature.Text = string.IsNullOrEmpty(gpu.Temperature) || gpu.Temperature == "-" ? "Keine Zuweisung" : gpu.Temperature;
@@ -133,14 +125,14 @@ public sealed partial class DashboardPage : Page
         RamPercentText.Text = $"{mem.UsagePercent:0}%";
         RamProgressBar.Value = mem.UsagePercent;
 
-        DriveCSpaceText.Text = driveCSpace.Item1;
-        DriveCProgressBar.Value = driveCSpace.Item2;
+        DriveCSpaceText.Text = driveCText;
+        DriveCProgressBar.Value = driveCPercent;
 
         // Diagnostic Center
-        CpuText.Text = systemDetails.Item1;
+        CpuText.Text = systemDetails.cpu;
         // Shows "Unbekannt" whenever the adapter name is empty, even if WMI returned a vendor.
-        GpuVendorText.Text = string.IsNullOrEmpty(gpu.AdapterName) ? "Unbekannt" : gpu.AdapterName + " (" + systemDetails.Item2 + ")";
-        WindowsBuildText.Text = systemDetails.Item3;
+        GpuVendorText.Text = string.IsNullOrEmpty(gpu.AdapterName) ? "Unbekannt" : gpu.AdapterName + " (" + systemDetails.vendor + ")";
+        WindowsBuildText.Text = systemDetails.winver;
 
         // Updates
         UpdatesText.Text = updates.Count.ToString() + " Update(s) verfügbar";
