@@ -10,7 +10,7 @@ namespace WinWaste.Models;
 public sealed class DriveItem : INotifyPropertyChanged
 {
     private bool _isBusy;
-    public string _lastTrimText = "Unbekannt";
+    private string _lastTrimText = "Unbekannt";
 
     public DriveItem(PhysicalDriveInfo drive)
     {

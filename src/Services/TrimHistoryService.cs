@@ -108,8 +108,8 @@ public static class TrimHistoryService
                     {
                         // FromFileTime already yields local time, so the local offset is the
                         // matching one. Out-of-range values throw, and the next subkey is tried.
-                        var utc = DateTime.FromFileTime(fileTime);
-                        return new DateTimeOffset(utc, TimeZoneInfo.Local.GetUtcOffset(utc));
+                        var localTime = DateTime.FromFileTime(fileTime);
+                        return new DateTimeOffset(localTime, TimeZoneInfo.Local.GetUtcOffset(localTime));
                     }
                     catch { }
                 }

@@ -70,8 +70,8 @@ public static class WinKeyService
         var digitalProductIdCopy = new byte[16];
         Array.Copy(digitalProductId, 52, digitalProductIdCopy, 0, 15);
 
-        var key = (digitalProductIdCopy[14] / 6) & 0x01;
-        digitalProductIdCopy[14] = Convert.ToByte(digitalProductIdCopy[14] & Convert.ToByte(0xf7 | (key & 0x02)));
+        var newFormat = (digitalProductIdCopy[14] / 6) & 0x01;
+        digitalProductIdCopy[14] = Convert.ToByte(digitalProductIdCopy[14] & Convert.ToByte(0xf7 | (newFormat & 0x02)));
         
         var current = 28;
         
@@ -98,7 +98,7 @@ public static class WinKeyService
         }
         // The newer format (Windows 8 and later) drops the first character and puts an 'N' at the
         // position that character's value gives, so the dashes are set anew.
-        if (key == 1)
+        if (newFormat == 1)
         {
             var plain = new string(productKey).Replace("-", "");
             plain = plain.Substring(1).Insert(keyStaticChars.IndexOf(plain[0]), "N");
