@@ -126,16 +126,16 @@ public sealed class DriveItem : INotifyPropertyChanged
     /// <summary>
     /// Reassigning these brushes raises no PropertyChanged.
     /// </summary>
-    public Microsoft.UI.Xaml.Media.Brush DriveBadgeBrush { get; set; }
+    public Brush DriveBadgeBrush { get; set; }
         = new SolidColorBrush(Colors.Transparent);
 
-    public Microsoft.UI.Xaml.Media.Brush DriveBadgeTextBrush { get; set; }
+    public Brush DriveBadgeTextBrush { get; set; }
         = new SolidColorBrush(Colors.White);
 
-    public Microsoft.UI.Xaml.Media.Brush TrimBadgeBrush { get; set; }
+    public Brush TrimBadgeBrush { get; set; }
         = new SolidColorBrush(Colors.Transparent);
 
-    public Microsoft.UI.Xaml.Media.Brush TrimBadgeTextBrush { get; set; }
+    public Brush TrimBadgeTextBrush { get; set; }
         = new SolidColorBrush(Colors.White);
 
     private string _status = "Bereit";

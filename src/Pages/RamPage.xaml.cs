@@ -54,10 +54,10 @@ public sealed partial class RamPage : Page
 
         // The work runs off the UI thread and is not awaited. Both buttons stay disabled until the
         // queued callback re-enables them.
-        System.Threading.Tasks.Task.Run(async () =>
+        Task.Run(async () =>
         {
             bool ok = MemoryOptimizer.OptimizeMemory();
-            await System.Threading.Tasks.Task.Delay(800);
+            await Task.Delay(800);
             DispatcherQueue.TryEnqueue(() =>
             {
                 UpdateMemoryInfo();

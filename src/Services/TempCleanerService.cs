@@ -28,7 +28,7 @@ public static class TempCleanerService
     // Nur echte Temp-Ordner - NIEMALS Windows, Program Files, System32
     public static readonly string[] SafePaths = new[]
     {
-        Path.Combine(Path.GetTempPath()),
+        Path.GetTempPath(),
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Temp"),
         @"C:\Windows\Temp",
     };

@@ -118,8 +118,8 @@ public static class UpdateProgramService
         }
         catch (Exception ex)
         {
-            System.Diagnostics.Debug.WriteLine($"UpdateProgramService Error: {ex.Message}");
-            System.Diagnostics.Debug.WriteLine($"Stack Trace: {ex.StackTrace}");
+            Debug.WriteLine($"UpdateProgramService Error: {ex.Message}");
+            Debug.WriteLine($"Stack Trace: {ex.StackTrace}");
         }
 
         return updates;

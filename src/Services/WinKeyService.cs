@@ -28,7 +28,7 @@ public static class WinKeyService
             using var searcher = new ManagementObjectSearcher("SELECT OA3xOriginalProductKey FROM Win32_SoftwareLicensingService");
             foreach (var obj in searcher.Get())
             {
-                var key = ((ManagementObject)obj)["OA3xOriginalProductKey"]?.ToString();
+                var key = obj["OA3xOriginalProductKey"]?.ToString();
                 if (!string.IsNullOrEmpty(key)) return key;
             }
         }
